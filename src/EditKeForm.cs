@@ -534,6 +534,12 @@ namespace HotKeys
                     if (_keydownLst.Count() == 0)
                     {
                         DataGridViewCell cell = dataGridView1.CurrentCell;
+                        // An empty grid has no current cell, so there is nothing to capture into.
+                        if (cell == null)
+                        {
+                            _keyupLst.Clear();
+                            return WindowsHook.CallNextHookEx(hhk, code, wParam, lParam);
+                        }
                         int iColIndex = cell.ColumnIndex;
                         int iRowIndex = cell.RowIndex;
 
@@ -542,6 +548,7 @@ namespace HotKeys
                         if (cell.ColumnIndex != 0)
                         {
                             isFirstKeyUp = true;
+                            _keyupLst.Clear();
                             dataGridView1.ReadOnly = false;
                             return WindowsHook.CallNextHookEx(hhk, code, wParam, lParam);
                         }
@@ -761,6 +768,7 @@ namespace HotKeys
             this.dataGridView1.RowTemplate.Height = 23;
             this.dataGridView1.Size = new System.Drawing.Size(340, 335);
             this.dataGridView1.TabIndex = 0;
+            this.dataGridView1.Sorted += new System.EventHandler(this.dataGridView1_Sorted);
             // 
             // delRow
             // 
