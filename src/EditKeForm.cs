@@ -534,24 +534,18 @@ namespace HotKeys
                     if (_keydownLst.Count() == 0)
                     {
                         DataGridViewCell cell = dataGridView1.CurrentCell;
-                        // An empty grid has no current cell, so there is nothing to capture into.
-                        if (cell == null)
-                        {
-                            _keyupLst.Clear();
-                            return WindowsHook.CallNextHookEx(hhk, code, wParam, lParam);
-                        }
-                        int iColIndex = cell.ColumnIndex;
-                        int iRowIndex = cell.RowIndex;
 
                         // Outside column 0 keys are left for normal cell editing, and the grid is
-                        // made writable again.
-                        if (cell.ColumnIndex != 0)
+                        // made writable again. An empty grid has no current cell to capture into.
+                        if (cell == null || cell.ColumnIndex != 0)
                         {
                             isFirstKeyUp = true;
                             _keyupLst.Clear();
                             dataGridView1.ReadOnly = false;
                             return WindowsHook.CallNextHookEx(hhk, code, wParam, lParam);
                         }
+                        int iColIndex = cell.ColumnIndex;
+                        int iRowIndex = cell.RowIndex;
                         dataGridView1.ReadOnly = true;
                         isFirstKeyUp = false;
                         HotKeys hKeys = HotKeys.None;

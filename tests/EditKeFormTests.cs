@@ -47,12 +47,11 @@ namespace HotKeys.Tests
 
         private DataGridView Grid => this._form.Dv;
 
-        private EditKeForm Open()
+        private void Open()
         {
             this._form = new EditKeForm();
             this._form.Show();
             Application.DoEvents();
-            return this._form;
         }
 
         private void Click(string button) => ((Button)this._form.Controls[button]).PerformClick();

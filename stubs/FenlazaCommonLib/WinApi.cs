@@ -66,13 +66,20 @@ namespace FenlazaCommonLib
         // Key codes held down, after the key messages seen so far
         internal static readonly HashSet<int> keysDown = new HashSet<int>();
 
+        /// <summary>
+        /// Shift、Control、Alt 的通用键码（0x10 到 0x12）对应的左键键码（0xA0、0xA2、0xA4），其他键码不变
+        /// </summary>
+        internal static int LeftKey(int vk)
+        {
+            return vk >= 0x10 && vk <= 0x12 ? 0xA0 + 2 * (vk - 0x10) : vk;
+        }
+
         public static KeyState GetKeyState(VirtualKey nVirtKey)
         {
             int vk = (int)nVirtKey;
-            bool down = keysDown.Contains(vk);
-            // Shift, Control and Alt stand for either key of their left and right pair (0xA0 to 0xA5)
-            if (vk >= 0x10 && vk <= 0x12)
-                down |= keysDown.Contains(0xA0 + 2 * (vk - 0x10)) || keysDown.Contains(0xA1 + 2 * (vk - 0x10));
+            int left = LeftKey(vk);
+            // Shift, Control and Alt stand for either key of their pair; the right key follows the left
+            bool down = keysDown.Contains(vk) || (left != vk && (keysDown.Contains(left) || keysDown.Contains(left + 1)));
             return down ? KeyState.KEYSTATE_DOWN : 0;
         }
     }

@@ -94,9 +94,8 @@ namespace FenlazaCommonLib
             public bool PreFilterMessage(ref Message m)
             {
                 if (m.Msg != WM_KEYDOWN && m.Msg != WM_KEYUP && m.Msg != WM_SYSKEYDOWN && m.Msg != WM_SYSKEYUP) return false;
-                int vkCode = (int)m.WParam & 0xFFFF;
                 // Mono reports Shift, Control and Alt as 0x10 to 0x12; the low-level hook reports the left keys
-                if (vkCode >= 0x10 && vkCode <= 0x12) vkCode = 0xA0 + 2 * (vkCode - 0x10);
+                int vkCode = WinApi.LeftKey((int)m.WParam & 0xFFFF);
                 if (m.Msg == WM_KEYDOWN || m.Msg == WM_SYSKEYDOWN)
                     WinApi.keysDown.Add(vkCode);
                 else
