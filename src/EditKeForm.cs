@@ -314,12 +314,9 @@ namespace HotKeys
         /// <returns></returns>
         private int GetVkcode(IntPtr lParam, ref List<int> vkList)
         {
-            // The list toggles membership. The first message for a code adds it and a second one
-            // removes it, so each list holds codes seen an odd number of times.
+            // A code is added once, so the repeated key-downs of a held key leave it in the list.
             int vkCode = ((KeyboardHookStruct)Marshal.PtrToStructure(lParam, typeof(KeyboardHookStruct))).vkCode;
-            if (vkList.Contains(vkCode))
-                vkList.Remove(vkCode);
-            else
+            if (!vkList.Contains(vkCode))
                 vkList.Add(vkCode);
             return vkCode;
         }
@@ -562,7 +559,7 @@ namespace HotKeys
                                 hKeys |= HotKeys.Shift;
                             else if (lKeyUp == HotKeys.RShift.GetHashCode())
                                 hKeys |= HotKeys.Shift;
-                            else if (lKeyUp == HotKeys.Lwin.GetHashCode())
+                            else if (lKeyUp == HotKeys.LWin.GetHashCode())
                                 hKeys |= HotKeys.Lwin;
                             else if (lKeyUp == HotKeys.Rwin.GetHashCode())
                                 hKeys |= HotKeys.Lwin;

@@ -42,7 +42,7 @@ namespace HotKeys
             // taking them from the message.
             this._Modifiers = GetKeyModifiers();
             this._key = (HotKeys)(int)wParam;
-            this._keys |= this._Modifiers;
+            this._keys = this._key | this._Modifiers;
         }
 
         public HotKeyKeyEventArgs(IntPtr wParam,IntPtr lParam, Keys key) : base(key)
@@ -53,7 +53,7 @@ namespace HotKeys
             this._Modifiers = GetKeyModifiers();
             // The key comes from the vkCode of the low-level hook structure pointed to by lParam.
             this._key = (HotKeys)lKeyHook.vkCode;
-            this._keys |= this._Modifiers;
+            this._keys = this._key | this._Modifiers;
         }
 
         /// <summary>

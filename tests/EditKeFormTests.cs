@@ -126,6 +126,12 @@ namespace HotKeys.Tests
             this.Grid.CurrentCell = this.Grid[0, 1];
             this.Press(Keys.F7);
             Assert.Equal("F7", this.Grid[0, 1].Value);
+            // A held key's repeated key-downs keep it held, and a Win key is a modifier
+            this.Key(WM_KEYDOWN, Keys.ControlKey);
+            this.Press(Keys.ControlKey, Keys.D);
+            Assert.Equal("Control+D", this.Grid[0, 1].Value);
+            this.Press(Keys.LWin, Keys.E);
+            Assert.Equal(new object[] { "Lwin+E", "REGEN", "redraw", 8, 69 }, this.Row(1));
         }
 
         [Fact]
@@ -257,6 +263,7 @@ namespace HotKeys.Tests
             Marshal.FreeHGlobal(lParam);
             Assert.Equal(HotKeys.Alt, held.Modifiers);
             Assert.Equal(HotKeys.F5, held.KeyCode);
+            Assert.Equal(HotKeys.Alt | HotKeys.F5, held.KeyData);
         }
     }
 }
