@@ -44,7 +44,7 @@ namespace HotKeys
             {
                 HotKeyKeyEventArgs hke = new HotKeyKeyEventArgs(wParam, lParam, Keys.None);
                 string command;
-                if (Main.keysFile.TryGetValue((int)(hke.Modifiers | hke.KeyCode), out command))
+                if (Main.keysFile.TryGetValue((int)hke.KeyData, out command))
                 {
                     // The key is swallowed once its command is sent
                     CommandReceiver.Send(command);
