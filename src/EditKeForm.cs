@@ -541,7 +541,6 @@ namespace HotKeys
                             dataGridView1.ReadOnly = false;
                             return WindowsHook.CallNextHookEx(hhk, code, wParam, lParam);
                         }
-                        int iColIndex = cell.ColumnIndex;
                         int iRowIndex = cell.RowIndex;
                         dataGridView1.ReadOnly = true;
                         isFirstKeyUp = false;
@@ -571,9 +570,6 @@ namespace HotKeys
                                 hKeys = hKeys | (HotKeys)lKeyUp;
                         }
                         HotKeyKeyEventArgs hke = new HotKeyKeyEventArgs(hKeys, Keys.None);
-                        HotKeys modifier = hke.Modifiers;
-                        HotKeys htoKey = hke.KeyCode;
-                        modifier = htoKey | modifier;
                         // The up list is cleared before the checks below, so a refused or
                         // modifier-only combination starts fresh next time.
                         _keyupLst.Clear();
@@ -668,7 +664,6 @@ namespace HotKeys
         private void dataGridView1_Sorted(object sender, EventArgs e)
         {
             string strSort = dataGridView1.SortedColumn.Name;
-            string strRecord = strSort;
             DataView dv = _dataTable.DefaultView;
             SortOrder order = dataGridView1.SortOrder;
             if (order == SortOrder.Ascending) strSort += " asc";
