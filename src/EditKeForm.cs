@@ -133,7 +133,7 @@ namespace HotKeys
         /// </summary>
         /// <param name="row"></param>
         /// <returns></returns>
-        private bool IsValidate(int row)
+        private bool IsIncomplete(int row)
         {
             // Returns true when the row is incomplete, meaning the command, modifier or key value
             // is null. WriteXml skips every row for which this returns true.
@@ -253,7 +253,7 @@ namespace HotKeys
             {
                 // Rows missing a command, modifier or key are dropped on save, so rows that were
                 // added and left blank disappear.
-                if (this.IsValidate(rRow)) continue;
+                if (this.IsIncomplete(rRow)) continue;
                 XElement xeAdd = new XElement(
                     new XElement("HotKey",
                     new XElement("Modifiers", this.dataGridView1["组合键", rRow].Value),
@@ -267,17 +267,17 @@ namespace HotKeys
             xml.Save(this._xmlFile);
         }
 
-        private Keys GetEventArgs(string modifier)
+        private Keys GetModifierKeys(string modifier)
         {
             int mod = Convert.ToInt32(modifier);
-            return GetEventArgs(mod);
+            return GetModifierKeys(mod);
         }
 
         /// <summary>
         /// Only Control, Shift and Alt are mapped. Win and Context flags are dropped from the
         /// returned Keys, and _key is overwritten as a side effect.
         /// </summary>
-        private Keys GetEventArgs(int modifier)
+        private Keys GetModifierKeys(int modifier)
         {
             this._key = Keys.None;
             KeyModifier mod = (KeyModifier)modifier;
@@ -294,12 +294,12 @@ namespace HotKeys
         /// Compares against every grid row, including the row being edited. Capturing the same
         /// combination again on the same row is reported as a duplicate.
         /// </summary>
-        private bool FindDuplicates(int comboKey,int htokey)
+        private bool FindDuplicates(int comboKey,int keyCode)
         {
             IEnumerable<DataGridViewRow> dataRows = dataGridView1.Rows.Cast<DataGridViewRow>();
             bool isDuplicates = false;
             // Convert.ToInt32(null) returns 0, so empty rows count as modifier 0 and key 0.
-            int duplicateRows = dataRows.Where(dataRow => Convert.ToInt32(dataRow.Cells["组合键"].Value) == comboKey && Convert.ToInt32(dataRow.Cells["字母键"].Value) == htokey).Count();
+            int duplicateRows = dataRows.Where(dataRow => Convert.ToInt32(dataRow.Cells["组合键"].Value) == comboKey && Convert.ToInt32(dataRow.Cells["字母键"].Value) == keyCode).Count();
             if (duplicateRows > 0)
                 isDuplicates = true;
             return isDuplicates;
