@@ -244,7 +244,7 @@ namespace HotKeys
             XElement xml = XElement.Load(this._xmlFile);
             // Only HotKey children of the root are replaced; any other elements in the file are
             // kept.
-            IEnumerable<XElement> xe = xml.Elements("HotKey").Select(ele => ele);
+            IEnumerable<XElement> xe = xml.Elements("HotKey");
             if (xe.Count() > 0)
             {
                 xe.Remove();
@@ -254,12 +254,11 @@ namespace HotKeys
                 // Rows missing a command, modifier or key are dropped on save, so rows that were
                 // added and left blank disappear.
                 if (this.IsIncomplete(rRow)) continue;
-                XElement xeAdd = new XElement(
-                    new XElement("HotKey",
+                XElement xeAdd = new XElement("HotKey",
                     new XElement("Modifiers", this.dataGridView1["组合键", rRow].Value),
                     new XElement("VirtualKey", this.dataGridView1["字母键", rRow].Value),
                     new XElement("Command", this.dataGridView1["命令名", rRow].Value),
-                    new XElement("Remark", this.dataGridView1["备注", rRow].Value)));
+                    new XElement("Remark", this.dataGridView1["备注", rRow].Value));
                 xml.Add(xeAdd);
             }
             // The file is rewritten from the grid, not from _dataTable, so the grid is what gets

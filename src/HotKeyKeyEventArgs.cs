@@ -1,7 +1,6 @@
 namespace HotKeys
 {
     using System;
-    using System.Runtime;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Windows.Forms;
@@ -18,7 +17,6 @@ namespace HotKeys
         private bool _handled;
         private bool _suppressKeyPress;
 
-        [TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
         public HotKeyKeyEventArgs(Keys key) : base(key)
         {
         }
@@ -115,7 +113,7 @@ namespace HotKeys
         public int KeyValue
         {
             // Only the low 16 bits are kept, so any modifier bits in _key are stripped.
-            get => (int)this._key & 0xFFFF;
+            get => (int)(this._key & HotKeys.KeyCode);
         }
 
         public HotKeys KeyData
